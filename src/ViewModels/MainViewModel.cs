@@ -606,6 +606,9 @@ public partial class MainViewModel : ViewModelBase
 
     public string SplashStatus => IsResuming ? "Signing in…" : "Starting…";
 
+    /// <summary>Whether a session from an earlier visit is saved, so start-up tries it first.</summary>
+    public static bool HasRememberedSession => RememberedSession.Load() is not null;
+
     /// <summary>
     /// Tries the session saved from a previous visit. Every outcome except a
     /// confirmed rejection leaves that session in place.
@@ -621,7 +624,7 @@ public partial class MainViewModel : ViewModelBase
         SignInAccount = saved.Value.Account;
         try
         {
-            var sign = await Api.ResumeAsync(saved.Value.Password);
+            var sign = await Api.ResumeAsync(saved.Value.Token);
             if (!sign.Ok)
             {
                 // Only a definite answer discards the saved session.
@@ -1271,7 +1274,7 @@ public partial class MainViewModel : ViewModelBase
             var release = await _updater.CheckAsync();
             if (release is null) return;
 
-            var staged = await _updater.StageAsync(release);
+            var staged = await _updater.StageAsync(release, null);
             if (!staged.Ok)
             {
                 UpdateError = staged.Error;

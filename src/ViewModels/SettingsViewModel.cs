@@ -96,6 +96,8 @@ public partial class SettingsViewModel : ObservableObject
         // Saved directly because GamesRoot has no change handler of its own.
         _settings.GamesRoot = folder;
         _settings.Save();
+        // The launcher installs through its own settings, so it is told as well.
+        _owner?.SetGamesRoot(folder);
     }
 
     partial void OnSelectedCharacterChanged(WaypointLiveClient.OwnedCharacter? value)

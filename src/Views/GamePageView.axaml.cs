@@ -7,7 +7,7 @@ namespace Waypoint.Views;
 public partial class GamePageView : UserControl
 {
     /// <summary>
-    /// Bindings in the markup are compiled against GamePageViewModel, so the DataContext must be
+    /// Bindings in the markup are compiled against MainViewModel, so the DataContext must be
     /// that type.
     /// </summary>
     public GamePageView()

@@ -6,7 +6,7 @@ namespace Waypoint.Views;
 public partial class SplashWindow : Window
 {
     /// <summary>
-    /// The status line binds to a DataContext property named Status without compiled bindings, so
+    /// The status line binds to a DataContext property named SplashStatus without compiled bindings, so
     /// it stays empty until one is set.
     /// </summary>
     public SplashWindow()
