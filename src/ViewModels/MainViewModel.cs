@@ -1025,7 +1025,6 @@ public partial class MainViewModel : ViewModelBase
         {
             IsInGame = inGame;
             SpeakingAs = speakingAs;
-            OnPropertyChanged(nameof(ChatPlaceholder));
 
             // Only rebuild the list when it actually changed.
             if (owned.Count != MyCharacters.Count
@@ -1034,6 +1033,8 @@ public partial class MainViewModel : ViewModelBase
                 MyCharacters.Clear();
                 foreach (var c in owned) MyCharacters.Add(c);
             }
+            // Raised once the characters are in, since the placeholder counts them.
+            OnPropertyChanged(nameof(ChatPlaceholder));
 
             // No choice yet - look again now that there is a list to look at.
             SelectedChatCharacter ??= MyCharacters.FirstOrDefault(c =>
