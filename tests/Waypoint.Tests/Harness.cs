@@ -1,9 +1,12 @@
 global using Xunit;
 using System.Net;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Interactivity;
 using Avalonia.Controls.Documents;
 using Avalonia.Headless;
 using Avalonia.Layout;
@@ -12,6 +15,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.AspNetCore.Builder;
 using Waypoint.ViewModels;
+using Waypoint.Views;
 
 
 [assembly: AvaloniaTestApplication(typeof(Waypoint.Tests.TestApp))]
@@ -22,9 +26,31 @@ namespace Waypoint.Tests;
 /// <summary>The real App, on Avalonia's headless platform.</summary>
 public static class TestApp
 {
+    /// <summary>The desktop lifetime App runs on, as under Program.</summary>
+    public static readonly TestDesktop Desktop = new();
+
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions())
-        .AfterSetup(_ => Logger.Sink = BindingErrors.Instance);
+        .AfterSetup(builder =>
+        {
+            Logger.Sink = BindingErrors.Instance;
+            Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => Desktop.Open.Add(window));
+            Window.WindowClosedEvent.AddClassHandler<Window>((window, _) => Desktop.Open.Remove(window));
+            // The headless session leaves no lifetime, and the setter is closed once set up.
+            typeof(Application).GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                .First(f => f.FieldType == typeof(IApplicationLifetime)).SetValue(builder.Instance, Desktop);
+        });
+}
+
+/// <summary>
+/// A desktop lifetime that lists the open windows and notes a shutdown without ending the
+/// dispatcher the other tests run on.
+/// </summary>
+public sealed class TestDesktop : ClassicDesktopStyleApplicationLifetime, IControlledApplicationLifetime
+{
+    public readonly List<Window> Open = [];
+    public int? ShutdownCode { get; set; }
+    void IControlledApplicationLifetime.Shutdown(int exitCode) => ShutdownCode = exitCode;
 }
 
 /// <summary>Collects what the bindings report, so a test that shows a window sees a wrong name.</summary>
@@ -154,6 +180,34 @@ public static class Ui
             _ => null,
         }).OfType<string>().ToList();
     }
+
+    /// <summary>Runs App's start-up as Program does, on a desktop lifetime of the test's own.</summary>
+    public static TestDesktop StartApp(params string[] args)
+    {
+        var desktop = TestApp.Desktop;
+        desktop.Args = args;
+        desktop.MainWindow = null;
+        desktop.ShutdownCode = null;
+        Application.Current!.OnFrameworkInitializationCompleted();
+        Dispatcher.UIThread.RunJobs();
+        return desktop;
+    }
+
+    /// <summary>From App's start to the main window: Not now on the welcome, then the sign-in form.</summary>
+    public static async Task<MainWindow> SignInThroughApp(TestDesktop desktop, string account = "alice")
+    {
+        if (desktop.MainWindow is WelcomeWindow welcome) Click(Button(welcome, "NOT NOW"));
+        var form = (SignInWindow)desktop.MainWindow!;
+        var boxes = form.GetVisualDescendants().OfType<TextBox>().ToList();
+        boxes[0].Text = account;
+        boxes[1].Text = account + "-pass";
+        Button(form, "SIGN IN").Command!.Execute(null);
+        await Until(() => desktop.MainWindow is MainWindow, "the main window");
+        return (MainWindow)desktop.MainWindow!;
+    }
+
+    /// <summary>Presses a button the way a click does.</summary>
+    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
     public static T Find<T>(Visual root, Func<T, bool>? match = null) where T : Visual
         => root.GetVisualDescendants().OfType<T>().First(v => match?.Invoke(v) ?? true);
