@@ -3,7 +3,9 @@
 # machine. It reads WAYPOINT_AUTH (account:token) and the address MAIN.DAT holds, joins the hub
 # stand-in on its game port with the account and launch token, says what it was given, stays for
 # WAYPOINT_GAME_SECONDS (5 unless set) and leaves. The folder it is installed in is its game's name.
+# With WAYPOINT_GAME_LOG set, what it says goes to that file.
 set -u
+[ -n "${WAYPOINT_GAME_LOG:-}" ] && exec >>"$WAYPOINT_GAME_LOG" 2>&1
 cd "$(dirname "$0")" || exit 1
 game=$(basename "$PWD")
 account=${WAYPOINT_AUTH%%:*}

@@ -14,6 +14,7 @@ using Avalonia.Logging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.AspNetCore.Builder;
+using Waypoint.Services;
 using Waypoint.ViewModels;
 using Waypoint.Views;
 
@@ -77,6 +78,8 @@ public sealed class TestHub : IAsyncDisposable
     public string Url { get; }
     public string Home => Path.Combine(Folder, "home");
     public string DataPath => Path.Combine(Folder, "hub.json");
+    /// <summary>What the game stand-in said it was given.</summary>
+    public string GameLog => Path.Combine(Folder, "game.log");
     public JsonObject Data { get; }
     private readonly WebApplication _app;
 
@@ -103,6 +106,7 @@ public sealed class TestHub : IAsyncDisposable
 
         Environment.SetEnvironmentVariable("WAYPOINT_HOME", Home);
         Environment.SetEnvironmentVariable("WAYPOINT_GAME_SECONDS", "1");
+        Environment.SetEnvironmentVariable("WAYPOINT_GAME_LOG", GameLog);
         Directory.CreateDirectory(Home);
         File.WriteAllText(Path.Combine(Home, "waypoint.settings.json"),
             new JsonObject { ["server"] = Url, ["updateFeed"] = Url + "/feed.json" }.ToJsonString());
@@ -204,6 +208,27 @@ public static class Ui
         Button(form, "SIGN IN").Command!.Execute(null);
         await Until(() => desktop.MainWindow is MainWindow, "the main window");
         return (MainWindow)desktop.MainWindow!;
+    }
+
+    /// <summary>Presses a button: its command, or its click handlers.</summary>
+    public static void Press(Button button)
+    {
+        if (button.Command is { } command) command.Execute(button.CommandParameter);
+        else Click(button);
+    }
+
+    /// <summary>Installs the selected game and starts it; done once the hub counts the account in it.</summary>
+    public static async Task<Task> Playing(MainViewModel model, TestHub hub)
+    {
+        if (!model.IsSelectedGameInstalled) await model.InstallCommand.ExecuteAsync(null);
+        var play = model.PrimaryCommand.ExecuteAsync(null);
+        var api = new WaypointApi(WaypointSettings.Load());
+        for (var tries = 0; (await api.GetStatusAsync())?.Games.Values.Sum() is not > 0; tries++)
+        {
+            if (tries > 200) throw new TimeoutException("Waited for the game joining the hub");
+            await Task.Delay(25);
+        }
+        return play;
     }
 
     /// <summary>Presses a button the way a click does.</summary>
