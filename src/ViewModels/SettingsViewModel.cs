@@ -93,11 +93,12 @@ public partial class SettingsViewModel : ObservableObject
     public void SetGamesRoot(string folder)
     {
         GamesRoot = folder;
+        // The launcher installs through its own settings, so it is told as well; first, so that
+        // this window's settings, saved last, are the ones on disk.
+        _owner?.SetGamesRoot(folder);
         // Saved directly because GamesRoot has no change handler of its own.
         _settings.GamesRoot = folder;
         _settings.Save();
-        // The launcher installs through its own settings, so it is told as well.
-        _owner?.SetGamesRoot(folder);
     }
 
     partial void OnSelectedCharacterChanged(WaypointLiveClient.OwnedCharacter? value)
