@@ -14,6 +14,7 @@ using Avalonia.Logging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Waypoint.Services;
 using Waypoint.ViewModels;
 using Waypoint.Views;
@@ -39,7 +40,7 @@ public static class TestApp
             Window.WindowClosedEvent.AddClassHandler<Window>((window, _) => Desktop.Open.Remove(window));
             // The headless session leaves no lifetime, and the setter is closed once set up.
             typeof(Application).GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
-                .First(f => f.FieldType == typeof(IApplicationLifetime)).SetValue(builder.Instance, Desktop);
+                .First(f => f.FieldType == typeof(Avalonia.Controls.ApplicationLifetimes.IApplicationLifetime)).SetValue(builder.Instance, Desktop);
         });
 }
 
@@ -125,6 +126,17 @@ public sealed class TestHub : IAsyncDisposable
     public void Save() => File.WriteAllText(DataPath, Data.ToJsonString());
 
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
+
+    /// <summary>A server of the test's own, for replies the hub stand-in never gives.</summary>
+    public static async Task<WebApplication> Fake(Action<WebApplication> map)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls($"http://127.0.0.1:{FreePort()}");
+        var app = builder.Build();
+        map(app);
+        await app.StartAsync();
+        return app;
+    }
 
     private static int FreePort()
     {
