@@ -36,7 +36,8 @@ public class AppTests
 
         var desktop = Ui.StartApp();
         Ui.Click(Ui.Button((Window)desktop.MainWindow!, "NOT NOW"));
-        Assert.IsType<SplashWindow>(desktop.MainWindow);
+        var splash = Assert.IsType<SplashWindow>(desktop.MainWindow);
+        Assert.Contains(Ui.Texts(splash), t => t is "Signing in…" or "Starting…");
         await Ui.Until(() => desktop.MainWindow is MainWindow, "the resumed session");
         Assert.Equal("alice", ((MainViewModel)desktop.MainWindow!.DataContext!).SignedInAccount);
 
