@@ -262,9 +262,8 @@ public sealed class Hub(string dataPath)
     private IEnumerable<string> NamesOf(string account)
         => Find(account)?.Characters.Values.SelectMany(names => names) ?? [];
 
-    private object PlayersFrame(Client client)
+    private object PlayersFrame(Client client, List<GameEntry> games)
     {
-        var games = Data.Games;
         lock (_gate)
         {
             var online = Online();
@@ -306,9 +305,10 @@ public sealed class Hub(string dataPath)
     /// <summary>Everyone hears again who is online and in game, and where their friends are.</summary>
     private async Task PresenceChangedAsync()
     {
+        var games = Data.Games;
         foreach (var client in Snapshot())
         {
-            await SendAsync(client, PlayersFrame(client));
+            await SendAsync(client, PlayersFrame(client, games));
             await SendAsync(client, FriendsFrame(client.Account));
         }
     }
@@ -426,7 +426,7 @@ public sealed class Hub(string dataPath)
                     return;
                 }
                 client.SpeakingAs = chosen;
-                await SendAsync(client, PlayersFrame(client));
+                await SendAsync(client, PlayersFrame(client, Data.Games));
                 return;
 
             case "say":
