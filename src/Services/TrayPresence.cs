@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
@@ -65,6 +66,10 @@ public sealed class TrayPresence : IDisposable
 
             // A bare click on the icon means "open".
             _icon.Clicked += (_, _) => OpenRequested?.Invoke();
+
+            // The platform makes the notification-area icon only for a TrayIcon the application
+            // holds; one that is only constructed never shows.
+            TrayIcon.SetIcons(Application.Current!, new TrayIcons { _icon });
         }
         catch (Exception)
         {

@@ -84,6 +84,9 @@ public class AppTests
         Assert.False(launcher.IsVisible);
 
         var tray = TrayOf((MainViewModel)launcher.DataContext!);
+        // The icon shows only when the application holds it, with the menu that reaches the launcher.
+        var icon = Assert.Single(TrayIcon.GetIcons(Avalonia.Application.Current!) ?? []);
+        Assert.Equal(["Open Waypoint", "Settings", "Exit Waypoint"], icon.Menu!.Items.OfType<NativeMenuItem>().Where(i => i is not NativeMenuItemSeparator).Select(i => i.Header));
         Raise(tray, nameof(TrayPresence.OpenRequested));
         await Ui.Until(() => launcher.IsVisible, "the launcher");
 
