@@ -78,10 +78,15 @@ public class App : Application
                 FirstRun.Apply(welcome.DesktopShortcut, welcome.StartWithWindows).Relocated)
             {
                 // Moved to the install folder: start the installed copy and
-                // end this process.
-                FirstRun.RestartFromInstall();
-                desktop.Shutdown(0);
-                return;
+                // end this process. The single-instance handle is let go first, or the installed
+                // copy finds it held, hands off to this one and exits. If the copy cannot be
+                // started, this one starts from where it is.
+                _instance?.Dispose();
+                if (FirstRun.RestartFromInstall())
+                {
+                    desktop.Shutdown(0);
+                    return;
+                }
             }
 
             StartNormally(desktop);
@@ -140,6 +145,8 @@ public class App : Application
         desktop.MainWindow = splash ?? (Avalonia.Controls.Window?)signIn;
         MainWindow? launcher = null;
         bool polling = false;
+        // Set once quit begins, so the sign-in form's Closing handler lets quit's own close go ahead.
+        bool quitting = false;
 
         // --- Tray commands.
         Action bringUpLauncher = () =>
@@ -178,6 +185,7 @@ public class App : Application
         {
             // Quitting removes the tray icon, closes every window and ends
             // the process.
+            quitting = true;
             tray.Dispose();
             if (launcher != null)
             {
@@ -267,11 +275,11 @@ public class App : Application
         // the application.
         void Wire(SignInWindow window) => window.Closing += (_, args) =>
         {
-            // Once signed in, the form is being closed by the IsSignedIn handler, and that close
-            // must go ahead.
-            if (model.IsSignedIn)
+            // Once signed in, the form is being closed by the IsSignedIn handler, and once quitting,
+            // by quit itself; either close must go ahead.
+            if (model.IsSignedIn || quitting)
             {
-                return; // the launcher has taken over by now
+                return; // the launcher has taken over by now, or the app is ending
             }
             // Cancelling and calling quit closes the form through quit's own path instead, which
             // also removes the tray icon and shuts down explicitly; under OnExplicitShutdown a

@@ -246,7 +246,8 @@ public static class FirstRun
     private static string InstalledExeOrRunning
         => File.Exists(InstalledExe) ? InstalledExe : RunningExe ?? InstalledExe;
 
-    public static void RestartFromInstall()
+    /// <summary>Starts the installed copy; false when it could not be started.</summary>
+    public static bool RestartFromInstall()
     {
         try
         {
@@ -257,10 +258,12 @@ public static class FirstRun
                 WorkingDirectory = InstallFolder,
                 UseShellExecute = true
             });
+            return true;
         }
         catch (Exception)
         {
-            // The window stays open rather than vanishing without a launcher running.
+            // The caller then starts this copy rather than vanishing without a launcher running.
+            return false;
         }
     }
 

@@ -25,6 +25,11 @@ public class AppTests
         var signIn = Assert.IsType<SignInWindow>(desktop.MainWindow);
         Assert.Contains("Sign in to your Waypoint account.", Ui.Texts(signIn));
         Assert.False(welcome.Accepted);
+
+        // Closing the form before signing in quits.
+        signIn.Close();
+        Assert.DoesNotContain(signIn, TestApp.Desktop.Open);
+        Assert.Equal(0, desktop.ShutdownCode);
     }
 
     [AvaloniaFact]
