@@ -76,7 +76,7 @@ public partial class MainViewModel : ViewModelBase
     partial void OnSelectedGameChanged(GameDefinition value)
     {
         // These properties all read SelectedGame and have no attribute of their own, so they are
-        // raised here whenever the game changes.
+        // raised here whenever the game changes, and with them the new game's install state.
         OnPropertyChanged(nameof(IsSelectedGamePlayable));
         OnPropertyChanged(nameof(IsSelectedGameComingSoon));
         OnPropertyChanged(nameof(IsSelectedGameRunning));
@@ -86,6 +86,7 @@ public partial class MainViewModel : ViewModelBase
         OnPropertyChanged(nameof(PlayBlockedReason));
         OnPropertyChanged(nameof(IsPlayBlocked));
         PlayCommand.NotifyCanExecuteChanged();
+        NotifyGameState();
     }
 
     [ObservableProperty]
@@ -292,6 +293,9 @@ public partial class MainViewModel : ViewModelBase
     private double installFraction;
 
     public bool IsInstalling => InstallStage.Length > 0;
+
+    // Install, Repair and Uninstall are refused while an install runs, so they are asked again.
+    partial void OnInstallStageChanged(string value) => NotifyGameState();
 
     /// <summary>
     /// The executable to hand the launcher. Another game's build is not this
@@ -669,6 +673,9 @@ public partial class MainViewModel : ViewModelBase
 
     partial void OnIsServerOnlineChanged(bool value) => OnPropertyChanged(nameof(GameStatusText));
 
+    // A launch being prepared refuses Install, Repair and Uninstall as well as Play.
+    partial void OnIsWorkingChanged(bool value) => NotifyGameState();
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasLaunchError))]
     private string launchError = "";
@@ -684,7 +691,12 @@ public partial class MainViewModel : ViewModelBase
     [NotifyCanExecuteChangedFor(nameof(PlayCommand))]
     private string runningGameId = "";
 
-    partial void OnRunningGameIdChanged(string value) => OnPropertyChanged(nameof(IsSelectedGameRunning));
+    partial void OnRunningGameIdChanged(string value)
+    {
+        OnPropertyChanged(nameof(IsSelectedGameRunning));
+        // A running game's files cannot be installed over, repaired or removed.
+        NotifyGameState();
+    }
 
     /// <summary>
     /// Whether the server says this account is in a game. Chat here is closed

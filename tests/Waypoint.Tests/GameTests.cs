@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using Waypoint.Services;
@@ -35,6 +36,7 @@ public class GameTests
 
         Ui.Press(Ui.Button(window, "Spellbinder: The Nexus Conflict"));
         Assert.Contains("UNAVAILABLE", Ui.Texts(window));
+        Assert.False(Ui.Button(window, "UNAVAILABLE").IsEffectivelyEnabled);
         Assert.Equal("This game has not been unlocked for your account yet.", model.PlayBlockedReason);
 
         Ui.Press(Ui.Button(window, "NewAlpha"));
@@ -86,9 +88,17 @@ public class GameTests
     {
         await using var hub = await TestHub.StartAsync();
         var model = await Ui.SignedIn();
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        var game = Ui.Button(window, "Splatterball Plus");
+        game.RaiseEvent(new ContextRequestedEventArgs());
+        game.ContextMenu!.Close();
         var play = await Ui.Playing(model, hub);
 
         Assert.Equal("RUNNING", model.PlayButtonText);
+        // A running game cannot be repaired or removed.
+        game.RaiseEvent(new ContextRequestedEventArgs());
+        Assert.All(game.ContextMenu.Items.OfType<MenuItem>().Where(i => i.Header is "Repair" or "Uninstall"), item => Assert.False(item.IsEffectivelyEnabled));
         Assert.Contains("account=bmjdf", File.ReadAllLines(Path.Combine(Folder, "user.dat")));
         Assert.Contains("password=xbzqpjou", File.ReadAllLines(Path.Combine(Folder, "user.dat")));
         await play;
