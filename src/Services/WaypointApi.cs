@@ -52,6 +52,10 @@ public sealed class WaypointApi : IDisposable
         {
             return new TokenResult(false, "", "", DescribeTransport(ex));
         }
+        catch (System.Text.Json.JsonException)
+        {
+            return new TokenResult(false, "", "", "The server sent a reply we could not read.");
+        }
     }
 
     /// <summary>
@@ -88,6 +92,10 @@ public sealed class WaypointApi : IDisposable
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             return new TokenResult(false, "", "", DescribeTransport(ex));
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            return new TokenResult(false, "", "", "The server sent a reply we could not read.");
         }
     }
 
@@ -166,7 +174,8 @@ public sealed class WaypointApi : IDisposable
         {
             return await _http.GetFromJsonAsync<Status>("v1/status", token);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (
+            ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             return null;
         }
@@ -236,6 +245,10 @@ public sealed class WaypointApi : IDisposable
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             return new TokenResult(false, "", "", DescribeTransport(ex));
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            return new TokenResult(false, "", "", "The server sent a reply we could not read.");
         }
     }
 

@@ -169,6 +169,10 @@ public class ServiceRules
         settings.Server = busy.Urls.First();
         Assert.Equal("Too many attempts. Wait a moment and try again.", (await new WaypointApi(settings).SignInAsync("bob", "x")).Error);
 
+        await using var garbled = await TestHub.Fake(app => app.MapPost("/v1/session", () => Results.Text("not json", "application/json")));
+        settings.Server = garbled.Urls.First();
+        Assert.Equal("The server sent a reply we could not read.", (await new WaypointApi(settings).SignInAsync("bob", "x")).Error);
+
         settings.Server = "http://127.0.0.1:1";
         Assert.Equal("Could not reach the server. Check your connection and try again.", (await new WaypointApi(settings).SignInAsync("bob", "x")).Error);
     }
