@@ -122,12 +122,16 @@ public sealed class WaypointLiveClient : IDisposable
         ConnectionChanged?.Invoke(true);
 
         var buffer = new byte[64 * 1024];
+        // A frame larger than the buffer, or sent in fragments, is put back together before it is read.
+        using var message = new MemoryStream();
         while (socket.State == WebSocketState.Open && !_stopping.IsCancellationRequested)
         {
             var result = await socket.ReceiveAsync(buffer, _stopping.Token);
             if (result.MessageType == WebSocketMessageType.Close) { break; }
-            if (!result.EndOfMessage) { continue; } // chat frames are small; do not bother reassembling
-            Dispatch(Encoding.UTF8.GetString(buffer, 0, result.Count));
+            message.Write(buffer, 0, result.Count);
+            if (!result.EndOfMessage) { continue; }
+            Dispatch(Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
+            message.SetLength(0);
         }
     }
 
