@@ -37,7 +37,7 @@ public sealed class WaypointApi : IDisposable
         try
         {
             var response = await _http.PostAsJsonAsync("v1/session",
-                new LaunchTokenRequest { Account = account, Password = password }, token);
+                new SignInRequest { Account = account, Password = password }, token);
             if (!response.IsSuccessStatusCode)
                 return new TokenResult(false, "", "", Describe(response));
 
@@ -188,7 +188,7 @@ public sealed class WaypointApi : IDisposable
         [JsonPropertyName("games")]   public Dictionary<string, int> Games { get; set; } = new();
     }
 
-    private sealed class LaunchTokenRequest
+    private sealed class SignInRequest
     {
         [JsonPropertyName("account")]  public string Account { get; set; } = "";
         [JsonPropertyName("password")] public string Password { get; set; } = "";
