@@ -153,8 +153,8 @@ public sealed class WaypointLiveClient : IDisposable
             case "chat" when envelope.Chat is not null:
                 ChatReceived?.Invoke(envelope.Chat);
                 break;
-            case "history" when envelope.Historic is not null:
-                HistoryReceived?.Invoke(envelope.Historic);
+            case "history" when envelope.History is not null:
+                HistoryReceived?.Invoke(envelope.History);
                 break;
             case "notice" when envelope.Chat is not null:
                 NoticeReceived?.Invoke(envelope.Chat);
@@ -232,7 +232,7 @@ public sealed class WaypointLiveClient : IDisposable
     {
         [JsonPropertyName("type")]        public string Type { get; set; } = "";
         [JsonPropertyName("chat")]        public ChatLine? Chat { get; set; }
-        [JsonPropertyName("history")]     public List<ChatLine>? Historic { get; set; }
+        [JsonPropertyName("history")]     public List<ChatLine>? History { get; set; }
         // A presence roster. The counts are how many distinct people those
         // names stand for, which is not the same as how many names there are.
         [JsonPropertyName("online")]      public int? Online { get; set; }
