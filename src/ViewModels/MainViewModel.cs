@@ -628,16 +628,16 @@ public partial class MainViewModel : ViewModelBase
         SignInAccount = saved.Value.Account;
         try
         {
-            var sign = await Api.ResumeAsync(saved.Value.Token);
-            if (!sign.Ok)
+            var resumed = await Api.ResumeAsync(saved.Value.Token);
+            if (!resumed.Ok)
             {
                 // Only a definite answer discards the saved session.
                 if (Api.SessionToken is null) RememberedSession.Forget();
-                SignInError = sign.Error;
+                SignInError = resumed.Error;
                 return false;
             }
 
-            SignedInAccount = sign.Account;
+            SignedInAccount = resumed.Account;
             IsSignedIn = true;
             StartLiveFeed();
             return true;
@@ -942,9 +942,9 @@ public partial class MainViewModel : ViewModelBase
         timer.Tick += async (_, _) => await RefreshStatusAsync();
         timer.Start();
 
-        var marks = new DispatcherTimer { Interval = TimeSpan.FromMinutes(5) };
-        marks.Tick += async (_, _) => await RefreshGamesAsync();
-        marks.Start();
+        var gamesTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(5) };
+        gamesTimer.Tick += async (_, _) => await RefreshGamesAsync();
+        gamesTimer.Start();
     }
 
     /// <summary>Asks whether the server is up and how many are playing each game.</summary>
