@@ -96,8 +96,8 @@ public static class Uninstaller
 
         if (!keepSettings)
         {
-            TryDelete(Path.Combine(data, "waypoint.settings.json"));
-            TryDelete(Path.Combine(data, "waypoint.session"));
+            TryDelete(LauncherPaths.Settings);
+            TryDelete(LauncherPaths.Session);
         }
 
         if (!keepGames)
