@@ -173,7 +173,7 @@ public static class Uninstaller
             var data = LauncherPaths.Data;
             var script = Path.Combine(Path.GetTempPath(), $"waypoint-remove-{Guid.NewGuid():N}.cmd");
             // Wait for this process to let go of the files before deleting them.
-            var move = removeFolder ? "rd /s /q \"" + data.Replace("%", "%%") + "\"" : "del /f /q \"" + exe.Replace("%", "%%") + "\"";
+            var remove = removeFolder ? "rd /s /q \"" + data.Replace("%", "%%") + "\"" : "del /f /q \"" + exe.Replace("%", "%%") + "\"";
             // Four pings to localhost give a pause of about three seconds so this process can exit
             // first. Percent signs are doubled because cmd expands them, and %~f0 makes the script
             // delete itself.
@@ -181,7 +181,7 @@ public static class Uninstaller
                 "@echo off\r\n" +
                 "rem Waits for Waypoint to exit, removes it, then removes itself.\r\n" +
                 "ping -n 4 127.0.0.1 >nul\r\n" +
-                move + "\r\n" +
+                remove + "\r\n" +
                 "del /f /q \"%~f0\"");
             Process.Start(new ProcessStartInfo { FileName = "cmd.exe", Arguments = "/c \"" + script + "\"", CreateNoWindow = true, UseShellExecute = false });
         }
