@@ -172,7 +172,7 @@ public class App : Application
         {
             bringUpLauncher();
             // Before sign-in, the settings dialog is owned by the splash or sign-in form instead.
-            var owner = (Avalonia.Controls.Window?)launcher ?? desktop.MainWindow;
+            var owner = launcher ?? desktop.MainWindow;
             if (owner == null)
             {
                 return;
