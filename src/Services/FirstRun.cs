@@ -57,10 +57,9 @@ public static class FirstRun
     {
         get
         {
-            var running = RunningExe;
             // A single-file host reports an empty entry-assembly location; a development build has
             // one and is not copied.
-            return !string.IsNullOrEmpty(running) && string.IsNullOrEmpty(Assembly.GetEntryAssembly()?.Location);
+            return !string.IsNullOrEmpty(RunningExe) && string.IsNullOrEmpty(Assembly.GetEntryAssembly()?.Location);
         }
     }
 
