@@ -18,7 +18,7 @@ public sealed class WaypointSettings
     // time. Empty until something has been chosen.
     [JsonPropertyName("chatCharacter")] public string ChatCharacter { get; set; } = "";
 
-    [JsonPropertyName("updateFeed")] public string UpdateFeed { get; set; } = "https://aldario.com/downloads/waypoint.json";
+    [JsonPropertyName("updateFeed")] public string UpdateFeed { get; set; } = WaypointUpdater.DefaultFeed;
 
     [JsonPropertyName("splatterballExe")] public string SplatterballExe { get; set; } = "";
 
