@@ -586,7 +586,7 @@ public partial class MainViewModel : ViewModelBase
     private WaypointApi? _api;
     private WaypointLiveClient? _live;
 
-    private WaypointSettings Settings => _settings ??= WaypointSettings.Load();
+    internal WaypointSettings Settings => _settings ??= WaypointSettings.Load();
     private WaypointApi Api => _api ??= new WaypointApi(Settings);
 
     [ObservableProperty]

@@ -29,7 +29,8 @@ public partial class SettingsViewModel : ObservableObject
     public SettingsViewModel(MainViewModel? owner)
     {
         // Loaded before any property is set, because the change handlers save through this object.
-        _settings = WaypointSettings.Load();
+        // The launcher's own copy, so neither saves old values over the other's choices.
+        _settings = owner?.Settings ?? WaypointSettings.Load();
         _owner = owner;
         if (owner is not null)
         {
@@ -93,8 +94,7 @@ public partial class SettingsViewModel : ObservableObject
     public void SetGamesRoot(string folder)
     {
         GamesRoot = folder;
-        // The launcher installs through its own settings, so it is told as well; first, so that
-        // this window's settings, saved last, are the ones on disk.
+        // The launcher is told as well, so it reads the selected game's state again.
         _owner?.SetGamesRoot(folder);
         // Saved directly because GamesRoot has no change handler of its own.
         _settings.GamesRoot = folder;

@@ -82,8 +82,8 @@ public partial class MainWindow : Window
 
     private async void ChooseCloseAsync()
     {
-        // Read afresh, since the settings window may have changed them.
-        var settings = WaypointSettings.Load();
+        // The launcher's own settings, which the settings window changes as well.
+        var settings = Model!.Settings;
         if (settings.CloseAsks)
         {
             var choice = new CloseChoiceWindow();

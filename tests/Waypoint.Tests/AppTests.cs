@@ -68,6 +68,7 @@ public class AppTests
         await Ui.Until(() => TestApp.Desktop.Open.OfType<SettingsWindow>().Any(), "the settings window");
         var settings = TestApp.Desktop.Open.OfType<SettingsWindow>().Last();
         Assert.Contains("alice", Ui.Texts(settings));
+        ((SettingsViewModel)settings.DataContext!).CloseToTray = false;
         Ui.Button(settings, "SIGN OUT").Command!.Execute(null);
 
         await Ui.Until(() => desktop.MainWindow is SignInWindow && !TestApp.Desktop.Open.Contains(launcher), "the sign-in form");
@@ -76,6 +77,7 @@ public class AppTests
         Assert.Empty(model.PlayerGroups);
         Assert.False(MainViewModel.HasRememberedSession);
         Assert.DoesNotContain(settings, TestApp.Desktop.Open);
+        Assert.Equal("exit", WaypointSettings.Load().CloseBehaviour);
         var api = new WaypointApi(WaypointSettings.Load());
         Assert.Equal("Your session has expired.", (await api.ResumeAsync(token)).Error);
     }

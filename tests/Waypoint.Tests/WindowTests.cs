@@ -39,10 +39,10 @@ public class WindowTests
     public async Task Closing_asks_then_hides_to_the_tray_with_a_notice_once_or_quits()
     {
         await using var hub = await TestHub.StartAsync();
-        var model = await Ui.SignedIn();
         var settings = WaypointSettings.Load();
         settings.CloseBehaviour = "ask";
         settings.Save();
+        var model = await Ui.SignedIn();
         var window = new MainWindow { DataContext = model, CanHideToTray = true };
         int hidden = 0, quit = 0;
         window.HideToTrayRequested += () => hidden++;
@@ -66,9 +66,7 @@ public class WindowTests
         Assert.Empty(TestApp.Desktop.Open.OfType<TrayNoticeWindow>());
         Assert.True(window.IsVisible);
 
-        settings = WaypointSettings.Load();
-        settings.CloseBehaviour = "exit";
-        settings.Save();
+        new SettingsViewModel(model).CloseToTray = false;
         window.Close();
         await Ui.Until(() => quit == 1, "quitting");
     }
